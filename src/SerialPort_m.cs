@@ -320,14 +320,14 @@ namespace ComPort
                                 {
                                     datachuang = new byte[256];
                                     //将数据首尾不动的copy到新的数组中去
-                                    Array.Copy(writeBytes, i * 256, datachuang, 0, dateone);
+                                    Array.Copy(writeBytes, Cinit + i * 256, datachuang, 0, dateone);
                                     this.mserialPort.Write(datachuang, 0, dateone);
                                 }
                                 //再发送数据除去倍数后剩下的数据
                                 if (dateyu > 0)
                                 {
                                     datachuang = new byte[dateyu];
-                                    Array.Copy(writeBytes, datesign * 256, datachuang, 0, dateyu);
+                                    Array.Copy(writeBytes, Cinit + datesign * 256, datachuang, 0, dateyu);
                                     this.mserialPort.Write(datachuang, 0, dateyu);
                                 }
                             }
