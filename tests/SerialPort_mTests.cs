@@ -93,8 +93,7 @@ namespace ComPort.Tests
         public void SerialPort_state_OpensWithLinesRaised_ThenClosesOnSecondCall()
         {
             SerialPort_m.Occupy = true;
-            this.port.SerialPort_state(this.portPath, 9600, 8, "NONE", "1", "None", 50);
-            Assert.True(this.port.mserialPort.IsOpen);
+            this.OpenLoop();
             Assert.True(this.port.mserialPort.RtsEnable && this.port.mserialPort.DtrEnable);
             Assert.True(SerialPort_m.start);
             Assert.False(SerialPort_m.Occupy);
