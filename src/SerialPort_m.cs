@@ -103,6 +103,7 @@ namespace ComPort
                     this.mserialPort.DtrEnable = true;
 
                     //绑定串口接受事件
+                    this.mserialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(serialPort_DataReceived);
                     this.mserialPort.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(serialPort_DataReceived);
                     //一个字节一个字节的读取
                     this.mserialPort.ReceivedBytesThreshold = 1;
@@ -151,8 +152,8 @@ namespace ComPort
                 else
                 {
                     //并打开串口
-                    start = true;
                     this.mserialPort.Open();
+                    start = true;
                 }
                 return true;
             }
@@ -309,7 +310,7 @@ namespace ComPort
                     byte[] datachuang;              //一次发送的数据大小
                     int dateone = 256;              //一次发送256个字节
                     //如果上一次串口没有发送完数据的话  不允许发送
-                    if (this.mserialPort.BytesToRead == 0)
+                    if (this.mserialPort.BytesToWrite == 0)
                     {
                         if (datesign > 0)
                         {

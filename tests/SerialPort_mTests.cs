@@ -103,6 +103,14 @@ namespace ComPort.Tests
             Assert.False(this.port.mserialPort.IsOpen);
             Assert.False(SerialPort_m.start);
             Assert.Contains("串口被关闭", this.Log());
+
+            // 再次打开后，每次接收只处理一次：收到回复后关闭，不再有处理者醒来；
+            this.OpenLoop();
+            Assert.True(this.port.Write(new byte[] { 0x33 }));
+            Assert.Equal("33 ", this.Reply(1));
+            this.port.closePort();
+            Thread.Sleep(300);
+            Assert.DoesNotContain("串口在握手返回时被关闭", this.Log());
         }
 
         [Fact]
@@ -168,9 +176,12 @@ namespace ComPort.Tests
         {
             byte[] data = Enumerable.Range(0, 320).Select(i => (byte)i).ToArray();
             this.OpenLoop();
+            // 收缓冲里还有未读的回复时照样发送；
+            Assert.True(this.port.Write(new byte[] { 0x01 }));
+            Assert.True(SpinWait.SpinUntil(() => this.port.mserialPort.BytesToRead > 0, 1000));
             this.port.Write(data, 10, 300);
-            string expected = string.Concat(data.Skip(10).Take(300).Select(b => b.ToString("X2") + " "));
-            Assert.Equal(expected, this.Reply(300));
+            string expected = "01 " + string.Concat(data.Skip(10).Take(300).Select(b => b.ToString("X2") + " "));
+            Assert.Equal(expected, this.Reply(301));
         }
 
         [Fact]
