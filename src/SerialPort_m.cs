@@ -305,31 +305,31 @@ namespace ComPort
                 try
                 {
                     //一次最多发送256个字节(假设至少发送的数据大于256个是才会发)
-                    int datesign = Clength / 256;   //数据循环次数
-                    int dateyu = Clength % 256;     //循环次数内的数据
-                    byte[] datachuang;              //一次发送的数据大小
-                    int dateone = 256;              //一次发送256个字节
+                    int blockCount = Clength / 256;   //数据循环次数
+                    int remainder = Clength % 256;    //循环次数内的数据
+                    byte[] block;                     //一次发送的数据大小
+                    int blockSize = 256;              //一次发送256个字节
                     //如果上一次串口没有发送完数据的话  不允许发送
                     if (this.mserialPort.BytesToWrite == 0)
                     {
-                        if (datesign > 0)
+                        if (blockCount > 0)
                         {
                             //先循环发送大于256个的数据块
                             try
                             {
-                                for (int i = 0; i < datesign; i++)
+                                for (int i = 0; i < blockCount; i++)
                                 {
-                                    datachuang = new byte[256];
+                                    block = new byte[blockSize];
                                     //将数据首尾不动的copy到新的数组中去
-                                    Array.Copy(writeBytes, Cinit + i * 256, datachuang, 0, dateone);
-                                    this.mserialPort.Write(datachuang, 0, dateone);
+                                    Array.Copy(writeBytes, Cinit + i * blockSize, block, 0, blockSize);
+                                    this.mserialPort.Write(block, 0, blockSize);
                                 }
                                 //再发送数据除去倍数后剩下的数据
-                                if (dateyu > 0)
+                                if (remainder > 0)
                                 {
-                                    datachuang = new byte[dateyu];
-                                    Array.Copy(writeBytes, Cinit + datesign * 256, datachuang, 0, dateyu);
-                                    this.mserialPort.Write(datachuang, 0, dateyu);
+                                    block = new byte[remainder];
+                                    Array.Copy(writeBytes, Cinit + blockCount * blockSize, block, 0, remainder);
+                                    this.mserialPort.Write(block, 0, remainder);
                                 }
                             }
                             catch (Exception ex)
