@@ -285,7 +285,7 @@ namespace ComPort
                 }
                 catch (Exception ex)
                 {
-                    WriteLog.WriteLog_s(ex.Message.ToString());
+                    WriteLog.WriteLog_s(ex.Message);
                     return false;
                 }
             }
@@ -334,7 +334,7 @@ namespace ComPort
                             }
                             catch (Exception ex)
                             {
-                                WriteLog.WriteLog_s(ex.Message.ToString());
+                                WriteLog.WriteLog_s(ex.Message);
                             }
                         }
                         //如果需要发送的数据小于256的话直接发送
@@ -352,7 +352,7 @@ namespace ComPort
                 }
                 catch (Exception ex)
                 {
-                    WriteLog.WriteLog_s(ex.Message.ToString());
+                    WriteLog.WriteLog_s(ex.Message);
                 }
             }
         }
