@@ -203,7 +203,6 @@ namespace ComPort
         /// <param name="e"></param>
         private void serialPort_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
-            string RecMsg = "";
             try
             {
                 // Runs on the port's event thread, so this wait holds up only that thread while
@@ -232,7 +231,6 @@ namespace ComPort
                                 // bytes 0xAA 0x05 give "AA 05 ".
                                 recs = recs + recb[i].ToString("X2") + " ";
                                 this.serialReadString = recs;//记录串口接收的数据；
-                                RecMsg = recs;
                             }
                             /*********此处开始进行数据解析**********/
                             SMDataReceived(recs);
@@ -246,20 +244,17 @@ namespace ComPort
                     }
                     catch (Exception ex)
                     {
-                        RecMsg = "";
                         WriteLog.WriteLog_s(ex.Message + "出错提示");
                         this.mserialPort.Close();
                     }
                 }
                 else
                 {
-                    RecMsg = "";
                     WriteLog.WriteLog_s("串口在握手返回时被关闭");
                 }
             }
             catch (System.Exception ex)
             {
-                RecMsg = "";
                 WriteLog.WriteLog_s(ex.ToString());
                 this.mserialPort.Close();
             }
