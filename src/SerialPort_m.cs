@@ -38,7 +38,7 @@ namespace ComPort
         public void SerialPort_state(string mPortName, int iRate, int bSize, string m_myParity, string mStopBits, string m_Handshake, int iTimeout)
         {
 
-            #region  1 //初始化串口；
+            #region 初始化串口
             try
             {
                 // This method toggles the port: when the port is already open it only closes it,
